@@ -22,7 +22,7 @@ using GALREVAN.PortalMVC.Controller;
 
 namespace GALREVAN.PortalModules.UserAuth.Controllers
 {
-    public class AuthenticationController : BaseMvcController
+    public class AuthenticationController : Auth.Controllers.AuthenticationController
     {
         private readonly IIdentityEmail _emailIdentity;
         private readonly ILogger<AuthenticationController> _logger;
@@ -38,7 +38,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             IPortalSettingService portalSettingService,
             TenantSettings tenantSetting,
             ILogger<AuthenticationController> logger
-        ) : base(tenantSetting)
+        ) : base(signInManager, userService, emailIdentity, portalSettingService, tenantSetting, logger)
         {
             _portalSettingService = portalSettingService;
             _signInManager = signInManager;
@@ -49,7 +49,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
 
 
         [HttpPost]
-        public async Task<IActionResult> Login(UserLoginViewModel viewModel, string returnUrl = null)
+        public override async Task<IActionResult> Login(UserLoginViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -147,7 +147,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> Register(UserRegisterViewModel viewModel, string returnUrl = null)
+        public override async Task<IActionResult> Register(UserRegisterViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -258,7 +258,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> ChangePassword(UserChangePasswordViewModel viewModel, string returnUrl = null)
+        public override async Task<IActionResult> ChangePassword(UserChangePasswordViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -333,7 +333,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> PasswordRecovery(UserPasswordRecoveryViewModel viewModel, string returnUrl = null)
+        public override async Task<IActionResult> PasswordRecovery(UserPasswordRecoveryViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -365,7 +365,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
 
                 if (string.IsNullOrEmpty(error))
                 {
-                    var currentUserId = Guid.NewGuid();
+                    var currentUserId = GetUserId() ?? Guid.Empty;
                     returnUrl = Url.Content(portalSetting.UserLoginPageUrl);
                     await _userService.ChangePasswordAsync(appId, currentUserId, viewModel.Password, RequestUserUtils.CreateRequestUser(appId));
                     return Json(new
@@ -405,7 +405,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> ForgotPassword(UserForgotPasswordViewModel viewModel, string returnUrl = null)
+        public override async Task<IActionResult> ForgotPassword(UserForgotPasswordViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -496,7 +496,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
         }
 
         [Route("logout")]
-        public async Task<IActionResult> Logout()
+        public override async Task<IActionResult> Logout()
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);

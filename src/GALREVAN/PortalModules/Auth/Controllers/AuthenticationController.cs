@@ -28,7 +28,7 @@ using GALREVAN.PortalModules.UserAuth.Models.UserAuthentication;
 
 namespace GALREVAN.PortalModules.Auth.Controllers
 {
-    public class AuthenticationController : BaseMvcController
+    public abstract class AuthenticationController : BaseMvcController
     {
         private readonly IIdentityEmail _emailIdentity;
         private readonly ILogger<AuthenticationController> _logger;
@@ -38,7 +38,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         private readonly IUserService _userService;
 
         public AuthenticationController(ISignInManager signInManager, IUserService userService,
-            IIdentityEmail emailIdentity, IPortalSettingService portalSettingService, TenantSetting tenantSetting,
+            IIdentityEmail emailIdentity, IPortalSettingService portalSettingService, TenantSettings tenantSetting,
             ILogger<AuthenticationController> logger) : base(tenantSetting)
         {
             _portalSettingService = portalSettingService;
@@ -49,7 +49,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> Login(UserLoginViewModel viewModel, string returnUrl = null)
+        public virtual async Task<IActionResult> Login(UserLoginViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -134,7 +134,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         {
             var properties = new AuthenticationProperties
             {
-                RedirectUri = "/auth/google-callback",
+                RedirectUri = Url.Action(nameof(GoogleCallback)),
                 Items =
                 {
                     {"returnUrl", returnUrl},
@@ -218,7 +218,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> Register(UserRegisterViewModel viewModel, string returnUrl = null)
+        public virtual async Task<IActionResult> Register(UserRegisterViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -327,7 +327,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> ChangePassword(UserChangePasswordViewModel viewModel, string returnUrl = null)
+        public virtual async Task<IActionResult> ChangePassword(UserChangePasswordViewModel viewModel, string returnUrl = null)
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
@@ -400,7 +400,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> PasswordRecovery(UserPasswordRecoveryViewModel viewModel,
+        public virtual async Task<IActionResult> PasswordRecovery(UserPasswordRecoveryViewModel viewModel,
             string returnUrl = null)
         {
             var appId = GetApplicationId();
@@ -471,7 +471,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> ForgotPassword(UserForgotPasswordViewModel viewModel,
+        public virtual async Task<IActionResult> ForgotPassword(UserForgotPasswordViewModel viewModel,
             string returnUrl = null)
         {
             var appId = GetApplicationId();
@@ -557,7 +557,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
         #region login
 
         [Route("logout")]
-        public async Task<IActionResult> Logout()
+        public virtual async Task<IActionResult> Logout()
         {
             var appId = GetApplicationId();
             var portalSetting = await _portalSettingService.GetPortalSetting(appId);
