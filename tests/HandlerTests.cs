@@ -24,7 +24,7 @@ public class HandlerTests(Portal portal) : IClassFixture<Portal>
         Assert.Contains("\"success\":true", await response.Content.ReadAsStringAsync());
         var cookies = string.Join("\n", response.Headers.GetValues("Set-Cookie"));
         Assert.Contains("username=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName)), cookies);
-        Assert.Contains("password=" + Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes("secret!1"))), cookies);
+        Assert.DoesNotContain("password=", cookies);
         Assert.Contains("Đã đăng nhập: " + userName, await Home(client));
     }
 

@@ -33,7 +33,7 @@ public class ScreenTests(Portal portal) : IClassFixture<Portal>
         var html = await client.GetStringAsync("/login");
 
         Assert.Contains("name=\"Username\" value=\"remembered\"", html);
-        Assert.Contains("value=\"secret!1\"", html);
+        Assert.DoesNotContain("secret!1", html);
         Assert.Contains("checked=\"checked\"", html);
         Assert.Contains("href=\"/login-with-google\"", html);
         Assert.Contains("href=\"/Authentication/LoginWithFacebook\"", html);

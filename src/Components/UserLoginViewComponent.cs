@@ -42,20 +42,14 @@ public class UserLoginViewComponent : BaseModuleComponent
         var model = viewModel.AutoMap<ModuleViewModel, UserLoginViewModel>();
 
         var encodedUsername = HttpContext.Request.Cookies["username"];
-        var encodedPassword = HttpContext.Request.Cookies["password"];
 
-        // Decode the username and password using Base64
+        // Decode the username using Base64
         if (!string.IsNullOrEmpty(encodedUsername))
         {
             model.Username = Encoding.UTF8.GetString(Convert.FromBase64String(encodedUsername));
         }
 
-        if (!string.IsNullOrEmpty(encodedPassword))
-        {
-            model.Password = Encoding.UTF8.GetString(Convert.FromBase64String(encodedPassword));
-        }
-
-        if (!string.IsNullOrEmpty(encodedUsername) && !string.IsNullOrEmpty(encodedPassword))
+        if (!string.IsNullOrEmpty(encodedUsername))
         {
             model.RememberMe = true;
         }

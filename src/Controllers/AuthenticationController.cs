@@ -91,10 +91,6 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                                                                 Convert.ToBase64String(Encoding.UTF8.GetBytes(viewModel.Username)),
                                                                 new CookieOptions {Expires = DateTime.Now.AddYears(1)}
                                                                );
-                            HttpContext.Response.Cookies.Append("password",
-                                                                Convert.ToBase64String(Encoding.UTF8.GetBytes(viewModel.Password)),
-                                                                new CookieOptions {Expires = DateTime.Now.AddYears(1)}
-                                                               );
                         }
 
                         var url = portalSetting.HomePageUrl ?? "/";
@@ -124,7 +120,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                     error = "Tên đăng nhập hoặc mật khẩu không chính xác";
                 }
 
-                var urlError = $"{portalSetting.UserLoginPageUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                var urlError = $"{portalSetting.UserLoginPageUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
 
                 return Json(new
                             {
@@ -136,7 +132,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex, "");
-                var urlError = $"{portalSetting.UserLoginPageUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                var urlError = $"{portalSetting.UserLoginPageUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -234,7 +230,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                     error = "Thông tin đăng ký chưa chính xác!";
                 }
 
-                var urlError = $"{portalSetting.UserRegisterUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                var urlError = $"{portalSetting.UserRegisterUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
 
                 return Json(new
                             {
@@ -247,7 +243,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             {
                 _logger.LogError(ex, "");
 
-                var urlError = $"{portalSetting.UserRegisterUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Có lỗi xảy ra: " + ex.Message)}";
+                var urlError = $"{portalSetting.UserRegisterUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Có lỗi xảy ra: " + ex.Message)}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -310,7 +306,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                 }
 
                 var urlError =
-                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -322,7 +318,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             {
                 _logger.LogError(ex, "");
                 var urlError =
-                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -382,7 +378,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                 }
 
                 var urlError =
-                    $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                    $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -394,7 +390,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             {
                 _logger.LogError(ex, "");
                 var urlError =
-                    $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                    $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return Json(new
                             {
                                 IsSucceed = false,
@@ -473,7 +469,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                 }
 
 
-                var urlError = $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                var urlError = $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
 
                 return Json(new
                             {
@@ -485,7 +481,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex, "");
-                var urlError = $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                var urlError = $"{portalSetting.UserPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return Json(new
                             {
                                 IsSucceed = false,

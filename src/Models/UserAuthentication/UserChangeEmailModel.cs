@@ -9,7 +9,7 @@ namespace GALREVAN.PortalModules.UserAuth.Models.UserAuthentication
         public string Email { get; set; }
         [Required]
         [DataType(DataType.EmailAddress)]
-        [Compare("NewEmail", ErrorMessage = "Email mới không trùng khớp!")]
+        [Compare("Email", ErrorMessage = "Email mới không trùng khớp!")]
         public string ConfirmEmail { get; set; }
     }
 }

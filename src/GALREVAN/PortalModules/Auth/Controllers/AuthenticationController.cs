@@ -2,6 +2,7 @@ using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Identity.Authentication;
 using GALREVAN.Identity.Business;
+using GALREVAN.Identity.Business.Services.Results;
 using GALREVAN.Identity.Common;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Entities.Enums;
@@ -91,9 +92,6 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                             HttpContext.Response.Cookies.Append("username",
                                 Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(viewModel.Username)),
                                 new CookieOptions {Expires = DateTime.Now.AddYears(1)});
-                            HttpContext.Response.Cookies.Append("password",
-                                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(viewModel.Password)),
-                                new CookieOptions {Expires = DateTime.Now.AddYears(1)});
                         }
 
                         var uiNotification = new UiNotificationViewModel
@@ -114,14 +112,14 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                     error = "Tên đăng nhập hoặc mật khẩu không chính xác";
                 }
 
-                var fullPath = $"{portalSetting.LoginPageUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                var fullPath = $"{portalSetting.LoginPageUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
 
                 return LocalRedirect(fullPath);
             }
             catch (Exception ex)
             {
-                _logger.LogError("", ex);
-                var fullPath = $"{portalSetting.LoginPageUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                _logger.LogError(ex, "");
+                var fullPath = $"{portalSetting.LoginPageUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return LocalRedirect(fullPath);
             }
         }
@@ -314,14 +312,14 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                 }
 
                 var fullPath =
-                    $"{portalSetting.RegisterUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                    $"{portalSetting.RegisterUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
                 return LocalRedirect(fullPath);
             }
             catch (Exception exception)
             {
-                _logger.LogError("", exception);
+                _logger.LogError(exception, "");
                 var fullPath =
-                    $"{portalSetting.RegisterUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Có lỗi xảy ra: " + exception.Message)}";
+                    $"{portalSetting.RegisterUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Có lỗi xảy ra: " + exception.Message)}";
                 return LocalRedirect(fullPath);
             }
         }
@@ -363,7 +361,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                 {
                     var currentUserId = GetUserId() ?? Guid.Empty;
                     var res = await _userService.VerifyPasswordAsync(appId, currentUserId, viewModel.OldPassword);
-                    if (res != null)
+                    if (res.Status == VerifyPasswordStatusEnum.Success)
                     {
                         await _userService.ChangePasswordAsync(appId, currentUserId, viewModel.Password,
                             RequestUserUtils.CreateRequestUser(appId, Guid.Empty));
@@ -387,14 +385,14 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                 }
 
                 var fullPath =
-                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
                 return LocalRedirect(fullPath);
             }
             catch (Exception exception)
             {
-                _logger.LogError("", exception);
+                _logger.LogError(exception, "");
                 var fullPath =
-                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                    $"{portalSetting.AccountChangePasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return LocalRedirect(fullPath);
             }
         }
@@ -436,7 +434,7 @@ namespace GALREVAN.PortalModules.Auth.Controllers
 
                 if (string.IsNullOrEmpty(error))
                 {
-                    var currentUserId = Guid.NewGuid();
+                    var currentUserId = GetUserId() ?? Guid.Empty;
                     returnUrl = Url.Content(portalSetting.LoginPageUrl);
                     await _userService.ChangePasswordAsync(appId, currentUserId, viewModel.Password,
                         RequestUserUtils.CreateRequestUser(appId, Guid.Empty));
@@ -457,15 +455,15 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                 else
                 {
                     var fullPath =
-                        $"{portalSetting.AccountPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                        $"{portalSetting.AccountPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
                     return LocalRedirect(fullPath);
                 }
             }
             catch (Exception exception)
             {
-                _logger.LogError("", exception);
+                _logger.LogError(exception, "");
                 var fullPath =
-                    $"{portalSetting.AccountPasswordRecoveryUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                    $"{portalSetting.AccountPasswordRecoveryUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return LocalRedirect(fullPath);
             }
         }
@@ -541,15 +539,15 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                 }
 
                 var fullPath =
-                    $"{portalSetting.AccountForgotPasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode(error)}";
+                    $"{portalSetting.AccountForgotPasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode(error)}";
 
                 return LocalRedirect(fullPath);
             }
             catch (Exception exception)
             {
-                _logger.LogError("", exception);
+                _logger.LogError(exception, "");
                 var fullPath =
-                    $"{portalSetting.AccountForgotPasswordUrl}?returnUrl={returnUrl}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
+                    $"{portalSetting.AccountForgotPasswordUrl}?returnUrl={HttpUtility.UrlEncode(returnUrl)}&error={HttpUtility.UrlEncode("Lỗi không xác định")}";
                 return LocalRedirect(fullPath);
             }
         }
