@@ -47,10 +47,6 @@ public class UserLoginViewComponent : BaseModuleComponent
         if (!string.IsNullOrEmpty(encodedUsername))
         {
             model.Username = Encoding.UTF8.GetString(Convert.FromBase64String(encodedUsername));
-        }
-
-        if (!string.IsNullOrEmpty(encodedUsername))
-        {
             model.RememberMe = true;
         }
 
