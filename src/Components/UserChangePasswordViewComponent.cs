@@ -24,8 +24,7 @@ namespace GALREVAN.PortalModules.UserAuth.Components
             var render = AutoMapperUtils.AutoMap<ModuleViewModel, UserChangePasswordViewModel>(viewModel);
             render.ErrorMessage = errorMessage;
             render.ReturnUrl = returnUrl;
-            const string viewName = "UserChangePassword";
-            var viewPath = GetViewPath(viewModel, viewName, "UserChangePassword.cshtml");
+            var viewPath = GetViewPath(viewModel, "UserChangePassword", "UserChangePassword.cshtml");
             return View(viewPath, render);
         }
     }

@@ -29,8 +29,7 @@ namespace GALREVAN.PortalModules.UserAuth.Components
             render.SuccessMessage = successMessage;
             render.ReturnUrl = returnUrl;
             render.PortalSetting = portalSetting;
-            const string viewName = "UserForgotPassword";
-            var viewPath = GetViewPath(viewModel, viewName, "UserForgotPassword.cshtml");
+            var viewPath = GetViewPath(viewModel, "UserForgotPassword", "UserForgotPassword.cshtml");
             return View(viewPath, render);
         }
     }
