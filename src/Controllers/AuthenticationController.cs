@@ -435,7 +435,7 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
                             var indexAt = email.IndexOf("@", StringComparison.Ordinal);
                             var domainEmail = email.Substring(indexAt);
 
-                            var temp = "";
+                            var stars = "";
                             var length = email.Length - domainEmail.Length - 3;
                             if (length < 0)
                             {
@@ -444,10 +444,10 @@ namespace GALREVAN.PortalModules.UserAuth.Controllers
 
                             for (var i = 0; i < length; i++)
                             {
-                                temp += "*";
+                                stars += "*";
                             }
 
-                            var emailAddress = email.Remove(1, length).Insert(1, temp);
+                            var emailAddress = email.Remove(1, length).Insert(1, stars);
 
                             return Json(new
                                         {

@@ -499,13 +499,11 @@ namespace GALREVAN.PortalModules.Auth.Controllers
                         forgot.Language = "vn";
                         if (await _emailIdentity.SendRecoverPasswordEmail(GetApplicationId(), forgot))
                         {
-                            var email = res.Email;
-
-                            string mailhide = email;
+                            string mailhide = res.Email;
                             int indexmail = mailhide.IndexOf("@");
-                            string firstNameMail = mailhide.Substring(indexmail);
+                            string domainMail = mailhide.Substring(indexmail);
                             string starMail = "";
-                            int lenMail = Math.Max(0, mailhide.Length - firstNameMail.Length - 3);
+                            int lenMail = Math.Max(0, mailhide.Length - domainMail.Length - 3);
                             for (int i = 0; i < lenMail; i++)
                             {
                                 starMail += "*";
